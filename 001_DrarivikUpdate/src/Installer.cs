@@ -27,7 +27,7 @@ public sealed class Installer(string root, string publicPem, string channel)
     public void Install(byte[] signedRelease, string cache, DateTimeOffset? clock = null, Action<int>? afterSwitch = null, Action<UpdateProgress>? progress = null)
     {
         var release = ReleaseCodec.Verify(signedRelease, publicPem, channel, clock: clock);
-        using var lease = new ClientLease(root, exclusive: true, schema3: release.Schema == 3);
+        using var lease = new ClientLease(root, installing: true, replacingProgram: release.Schema == 3);
         Guard.Require(!HasPending, StringTable.TextEntry158());
         Guard.Require(release.Purpose == StringTable.TextEntry1(), StringTable.TextEntry159());
         Guard.Require(release.Required(clock ?? DateTimeOffset.UtcNow), StringTable.TextEntry160());
@@ -107,7 +107,7 @@ public sealed class Installer(string root, string publicPem, string channel)
         // A pending transaction predates its own recovery, so the release is verified against its recorded
         // publication instant rather than the current time.
         var release = ReleaseCodec.Verify(envelopeBytes, publicPem, channel, clock: publishedAt);
-        using var lease = new ClientLease(root, exclusive: true, schema3: release.Schema == 3);
+        using var lease = new ClientLease(root, installing: true, replacingProgram: release.Schema == 3);
         // The journal is read before the lease is taken, so it is compared byte for byte after
         // locking. This proves recovery acts on the same transaction that was parsed and verified.
         Guard.Require(raw.AsSpan().SequenceEqual(File.ReadAllBytes(journalPath)), StringTable.TextEntry178());

@@ -16,6 +16,10 @@ public static class LauncherHome
 	/// The installed name must end with this, so a same-folder staged copy can keep its own prefix.
 	/// </summary>
 	public const string Filename="DrariVikLauncher.exe";
+	public const string DefaultChannel=ReleaseCodec.Stable;
+	/// <summary>The file under the state folder that holds the current client envelope.</summary>
+	public const string CurrentName="current.json";
+	public static string ChannelCurrentName(string channel)=>$"current-{channel}.json";
 
 	public static bool Same(string a,string b)=>string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)),StringComparison.OrdinalIgnoreCase);
 	public static string Target(string root,string? filename=null)
@@ -49,10 +53,10 @@ public static class LauncherHome
 		// Verification runs at the payload's own generation time, so an old retained floor still
 		// verifies after its manifest expired.
 		var outer=JsonSerializer.Deserialize<Envelope>(envelope,ReleaseCodec.Json)!;using var payload=JsonDocument.Parse(Convert.FromBase64String(outer.Payload));
-		var generated=payload.RootElement.GetProperty("generatedAt").GetDateTimeOffset();
+		var generated=payload.RootElement.GetProperty("publishedAt").GetDateTimeOffset();
 		long sequence;
-		if(transport)sequence=TransportCodec.Verify(envelope,publicKey,channel,nowOverride:generated).Sequence;
-		else{var launcher=ReleaseCodec.Verify(envelope,publicKey,channel,nowOverride:generated);Guard.Require(launcher.Purpose==ManifestPurpose.Launcher,"retained launcher floor has wrong purpose");sequence=launcher.Sequence;}
+		if(transport)sequence=TransportCodec.Verify(envelope,publicKey,channel,clock:generated).Sequence;
+		else{var launcher=ReleaseCodec.Verify(envelope,publicKey,channel,clock:generated);Guard.Require(launcher.Purpose==ManifestPurpose.Launcher,"retained launcher floor has wrong purpose");sequence=launcher.Sequence;}
 		return(sequence,outer.Payload);
 	}
 	public static string FloorName(string channel)=>channel=="release"?"launcher-floor-v1.json":"launcher-floor-v1-preview.json";
@@ -129,7 +133,7 @@ public static class LauncherHome
 		var oldHash=oldPresent?Guard.Hash(target):null;
 		// Written with succeeded false first, so an interrupted swap leaves a record of the
 		// original and required file.
-		var marker=new Dictionary<string,object?>{["succeeded"]=false,["originalSha256"]=oldHash,["originalBytes"]=oldBytes,["requiredSha256"]=file.TargetSha256,["requiredBytes"]=file.TargetBytes};
+		var marker=new Dictionary<string,object?>{["succeeded"]=false,["originalSha256"]=oldHash,["originalBytes"]=oldBytes,["requiredSha256"]=file.TargetSha256,["requiredBytes"]=file.TargetBytes,["launcherFile"]=Path.GetFileName(target)};
 		Guard.FlushJson(Guard.Inside(swap,LauncherSwapMarker.FileName),marker);
 		Guard.FlushJson(Guard.Inside(swap,StateSafety.PreservedFloorFile),JsonSerializer.Deserialize<Envelope>(envelope,ReleaseCodec.Json)!);
 		// A failed swap restores the original.

@@ -94,6 +94,17 @@ public static class Guard
 
 public static class ReleaseCodec
 {
+    public const string ClientPurpose = "game";
+    public const string LauncherPurpose = "launcher";
+    public const string Stable = "stable";
+    public const string Beta = "beta";
+    public const string TransportSchema = "kcu-transport-v1";
+    /// <summary>
+    /// The signed transport policy, and the folder of mirror metadata, relative to an origin.
+    /// </summary>
+    public const string CurrentTransportFile = "transport.json";
+    public const string MirrorMetadataPrefix = "mirrors/";
+
     public static bool IsHash(string? value)
     {
         return value != null && Regex.IsMatch(value, StringTable.TextEntry448());

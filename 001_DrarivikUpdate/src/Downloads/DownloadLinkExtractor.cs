@@ -9,7 +9,7 @@ namespace Downloads;
 
 internal static class DownloadLinkExtractor
 {
-    private const string PasswordTemplate = """
+    internal const string PasswordTemplate = """
 $(document).keyup(function(e){if(e.keyCode==13){down_p();}});
 function down_p(){
   var kdns=1; var lanosso=''; var isngis=''; var isngis='NONCE';

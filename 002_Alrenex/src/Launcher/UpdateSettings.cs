@@ -9,7 +9,7 @@ namespace Launcher;
 /// </summary>
 internal static class UpdateSettings
 {
-    internal const string Channel = "production";
+    internal const string Channel = "stable";
     /// <summary>
     /// Trailing slash matters: relative paths resolved against a Uri without it drop the last
     /// segment.

@@ -50,7 +50,7 @@ internal static class InstallVerifier
             // Locks are taken outside in: the target, an exclusive client lease, then the state
             // folder. Each is appended to held so that finally releases it.
             held.Add(new DirectoryChainLock(target));
-            held.Add(new ClientLease(target, exclusive: true));
+            held.Add(new ClientLease(target, installing: true));
             state = Guard.Inside(target, ".update-state");
             held.Add(new DirectoryChainLock(state));
             // Another updater's ownership file means the state is not ours to consume.

@@ -1,7 +1,7 @@
 using System.Reflection; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Text.Json;
 using Drarivik.Update;
 using Localization;
-namespace Alrenex.Launcher{public static class LauncherDesktop{const string Marker="K-nine launcher managed shortcut v1";
+namespace Alrenex.Launcher{public static class LauncherDesktop{internal const string Marker="K-nine launcher managed shortcut v1";
 public static string Ensure(string executable,string desktop,bool previouslyInstalled=false,string? stateDirectory=null){Guard.Require(executable.EndsWith(StringDecoder.GetText00(),StringComparison.OrdinalIgnoreCase)&&File.Exists(executable)&&(File.GetAttributes(executable)&FileAttributes.ReparsePoint)==0,StringDecoder.GetText01());
 Guard.Inside(Path.GetDirectoryName(executable),StringDecoder.GetText02());Guard.Inside(desktop,StringDecoder.GetText03());stateDirectory??=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),StringDecoder.GetText04(),StringDecoder.GetText05());string home=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetDirectoryName(Path.GetFullPath(executable))!.ToUpperInvariant())));string state=Guard.Inside(stateDirectory,home+StringDecoder.GetText06());Directory.CreateDirectory(stateDirectory);using var lockStream=new FileStream(Guard.Inside(stateDirectory,home+StringDecoder.GetText07()),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
 if(File.Exists(state)){Guard.Require(new FileInfo(state).Length<=16*1024,StringDecoder.GetText08());using var d=JsonDocument.Parse(File.ReadAllBytes(state));return d.RootElement.GetProperty(StringDecoder.GetText09()).GetString()??StringDecoder.GetText10();}

@@ -34,7 +34,7 @@ public sealed partial class SetupSession
     {
         using var game = downloader(trust.GameOrigin);
         using var launcher = downloader(trust.LauncherOrigin);
-        var catalogBytes = await game.Manifest(ct, RuntimeIntegrity.ManifestName(trust.Channel));
+        var catalogBytes = await game.Manifest(ct, RuntimeIntegrity.ManifestName(trust.Channel, false));
         var gameSignature = await game.Manifest(ct, LoadString100());
         var launcherSignature = await launcher.Manifest(ct, LoadString101());
         return SetupCatalog.Verify(catalogBytes, gameSignature, launcherSignature, trust);

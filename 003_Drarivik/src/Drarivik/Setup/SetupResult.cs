@@ -42,7 +42,7 @@ public sealed record SetupResult(
         // The directory chain is locked first, so the folders cannot be swapped between Verify and
         // starting the process.
         using var zero = new DirectoryChainLock(Root);
-        using var _ = new Update.ClientLease(Root);
+        using var _ = new Update.ClientLease(Root, installing: false);
         Verify();
         // The launcher is opened before the hash check, so the bytes that are hashed are the bytes
         // on disk when Process.Start runs.

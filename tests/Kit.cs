@@ -18,13 +18,14 @@ static class Kit
     public static byte[] Bytes(int length, int seed) { var b = new byte[length]; new Random(seed).NextBytes(b); return b; }
     public static UpdateFile Whole(string path, byte[] content) => new(path, FileKind.File, null, 0, Hash(content), content.Length, Hash(content), content.Length);
 
-    /// <summary>A schema-2 client release, required now, with the two runtime anchors listed.</summary>
+    /// <summary>A schema-2 client release, required now, listing the executable and the startup dependencies as runtime files.</summary>
     public static Release Client(long sequence, UpdateFile[] files, string channel = ReleaseCodec.Beta, string[]? runtime = null, UpdateFile? fullPde = null, string[]? install = null, UpdateFile[]? pdeDeltas = null) =>
         new(2, sequence, channel, "client", Now.AddHours(-1), Now.AddHours(-1), Now.AddHours(-1), Now.AddDays(10), files, fullPde, "1.0." + sequence,
-            ReleaseCodec.ClientPurpose, runtime ?? ["Dreamer.exe", "Runtime/Core.dll"], install, pdeDeltas);
+            ReleaseCodec.ClientPurpose, runtime ?? ["Dreamer.exe", .. StartupDependencies.Paths], install, pdeDeltas);
 
+    /// <summary>A launcher release: one whole file and no runtime list, so schema 1.</summary>
     public static Release Launcher(long sequence, byte[] content, string channel = ReleaseCodec.Beta) =>
-        new(2, sequence, channel, "launcher", Now.AddHours(-1), Now.AddHours(-1), Now.AddHours(-1), Now.AddDays(10), [Whole(LauncherHome.Filename, content)], Purpose: ReleaseCodec.LauncherPurpose);
+        new(1, sequence, channel, "launcher", Now.AddHours(-1), Now.AddHours(-1), Now.AddHours(-1), Now.AddDays(10), [Whole(LauncherHome.Filename, content)], Purpose: ReleaseCodec.LauncherPurpose);
 
     public static byte[] Sign(Release release) => ReleaseCodec.Sign(release, Key);
 

@@ -50,7 +50,7 @@ public static class LauncherHome
 	static byte[] Bounded(string f,long max){using var s=new FileStream(f,FileMode.Open,FileAccess.Read,FileShare.Read);Guard.Require(s.Length<=max,"retained launcher receipt is too large");var b=new byte[(int)s.Length];s.ReadExactly(b);return b;}
 	static (long Sequence,string Payload) Read(byte[] envelope,string publicKey,string channel,bool transport)
 	{
-		// Verification runs at the payload's own generation time, so an old retained floor still
+		// Verification runs at the payload's own publication time, so an old retained floor still
 		// verifies after its manifest expired.
 		var outer=JsonSerializer.Deserialize<Envelope>(envelope,ReleaseCodec.Json)!;using var payload=JsonDocument.Parse(Convert.FromBase64String(outer.Payload));
 		var generated=payload.RootElement.GetProperty("publishedAt").GetDateTimeOffset();

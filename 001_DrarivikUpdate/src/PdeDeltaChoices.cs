@@ -15,10 +15,11 @@ public static class PdeDeltaChoices
         // Deltas are only allowed for this purpose and schema 2 or 3, with one primary file and 1
         // to 256 choices.
         Guard.Require(release.Purpose == StringTable.TextEntry1() && release.Schema is 2 or 3 && primary is not null && delta.Length is > 0 and <= MaximumChoices, "Binary delta choice set is invalid.");
-        // Every choice must rebuild exactly the primary target from a distinct base, the base
-        // cannot already be the target, and the patch must be smaller than the full file.
-        foreach (var choice in delta) Guard.Require(choice is not null && choice.Path == primary!.Path && choice.Kind == StringTable.TextEntry58() && choice.TargetSha256 == primary.TargetSha256 && choice.TargetBytes == primary.TargetBytes && choice.BaseSha256 is not null && ReleaseCodec.IsHash(choice.BaseSha256) && choice.BaseSha256 != primary.TargetSha256 && seen.Add(choice.BaseSha256) && choice.BaseBytes is > 0 and <= 17_179_869_184 && ReleaseCodec.IsHash(choice.BlobSha256) && choice.BlobBytes > 0 && choice.BlobBytes < primary.TargetBytes, "Invalid binary delta choice.");
+        foreach (var choice in delta) Guard.Require(Rebuilds(choice, primary!, seen), "Invalid binary delta choice.");
     }
+    // Every choice must rebuild exactly the primary target from a distinct base, the base
+    // cannot already be the target, and the patch must be smaller than the full file.
+    internal static bool Rebuilds(UpdateFile? choice, UpdateFile primary, HashSet<string> seen) => choice is not null && choice.Path == primary.Path && choice.Kind == StringTable.TextEntry58() && choice.TargetSha256 == primary.TargetSha256 && choice.TargetBytes == primary.TargetBytes && choice.BaseSha256 is not null && ReleaseCodec.IsHash(choice.BaseSha256) && choice.BaseSha256 != primary.TargetSha256 && seen.Add(choice.BaseSha256) && choice.BaseBytes is > 0 and <= 17_179_869_184 && ReleaseCodec.IsHash(choice.BlobSha256) && choice.BlobBytes > 0 && choice.BlobBytes < primary.TargetBytes;
     public static UpdateFile? Select(Release release, UpdateFile primary, string live)
     {
         if (primary.Path != StringTable.TextEntry41() || release.PdeDeltas is null) return null;

@@ -54,7 +54,6 @@ public sealed partial class SetupSession
 
         async Task<string> Fetch(Downloader from, UpdateFile file, string folder)
         {
-            Directory.CreateDirectory(folder);
             var report = new ActionProgress<(long Done, long Total)>(p => progress?.Report(
                 new SetupProgress("download", file.Path, (done + p.Done) / (double)Math.Max(1, total), true, done + p.Done, total)));
             var result = await Retry(() => from.Blob(file, folder, trust.PublicKey, report, ct));

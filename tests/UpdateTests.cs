@@ -168,19 +168,19 @@ public class UpdateTests
         File.WriteAllBytes(journal, JsonSerializer.SerializeToUtf8Bytes(j with { OwnerSession = "earlier" }, ReleaseCodec.Json));
 
         byte[] oldLauncher = Bytes(200, 11), launcher = Bytes(300, 12); var signedLauncher = Sign(Launcher(2, launcher));
-        Write(s.Root, LauncherHome.Filename, oldLauncher);
-        var source = P(s.Root, State + "launcher-file-blobs/" + Hash(launcher) + Suffix); Write(s.Root, source, launcher);
-        var exe = LauncherHome.Install(s.Root, source, signedLauncher, Pem, Beta);
+        string Blob(byte[] b) { var path = P(s.Root, State + "launcher-file-blobs/" + Hash(b) + Suffix); Write(s.Root, path, b); return path; }
+        var source = Blob(oldLauncher); LauncherHome.Install(s.Root, source, Sign(Launcher(1, oldLauncher)), Pem, Beta);
+        var kept = Blob(launcher); var exe = LauncherHome.Install(s.Root, kept, signedLauncher, Pem, Beta); File.WriteAllBytes(kept, Bytes(300, 14));
         var pde = s.Release.Files[0]; var changed = P(s.Cache, pde.BlobSha256 + Suffix);
         File.WriteAllBytes(changed, Bytes((int)pde.BlobBytes, 13));
 
         var result = UpdateCleanup.TryClean(s.Root, s.Signed, Pem, Beta, null, new(s.Root, exe, signedLauncher));
-        long bytes = s.ExeOld.Length + s.PlugOld.Length + s.Release.FullPde!.BlobBytes + s.Release.Files[1..4].Sum(f => f.BlobBytes) + oldLauncher.Length + launcher.Length;
-        Assert.Equal(new CleanupResult("cleaned", 8, bytes, 1), result);
+        long bytes = s.ExeOld.Length + s.PlugOld.Length + s.Release.FullPde!.BlobBytes + s.Release.Files[1..4].Sum(f => f.BlobBytes) + 2 * oldLauncher.Length;
+        Assert.Equal(new CleanupResult("cleaned", 8, bytes, 2), result);
         Assert.Equal(changed, Assert.Single(Directory.GetFiles(s.Cache)));
         Assert.Empty(Directory.GetFiles(P(s.Root, State), "*.old", SearchOption.AllDirectories));
         Assert.Empty(Directory.GetFiles(P(s.Root, State), "rollback.exe", SearchOption.AllDirectories));
-        Assert.False(File.Exists(source)); Assert.True(s.Installer.Installed(s.Release)); Assert.Equal(launcher, File.ReadAllBytes(exe));
+        Assert.False(File.Exists(source)); Assert.True(File.Exists(kept)); Assert.True(s.Installer.Installed(s.Release)); Assert.Equal(launcher, File.ReadAllBytes(exe));
     }
 
     [Fact]

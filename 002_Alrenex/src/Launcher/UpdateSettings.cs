@@ -7,7 +7,7 @@ namespace Launcher;
 /// Fixed trust settings for updates. Changing any value changes which packages and sources an
 /// installed launcher accepts, so builds with different values will not trust each other's updates.
 /// </summary>
-internal static class UpdateSettings
+public static class UpdateSettings
 {
     internal const string Channel = "stable";
     /// <summary>
@@ -39,7 +39,7 @@ internal static class UpdateSettings
     /// Builds a new SetupTrust on each call; the Uri constructor throws UriFormatException if an
     /// origin is edited into an invalid address.
     /// </summary>
-    internal static SetupTrust CreateSetupTrust() =>
+    public static SetupTrust CreateSetupTrust() =>
         new(
             UpdateSettings.PublicKey,
             UpdateSettings.Channel,

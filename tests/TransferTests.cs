@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -92,10 +93,14 @@ public class TransferTests
         Assert.Equal(mirror, Assert.Single(TransportCodec.Verify(signed, Pem, ReleaseCodec.Stable).Mirrors));
         Assert.Equal(new Uri(FileAt + "x"), TransportCodec.FileUrl(FileAt + "x"));
         Assert.Throws<InvalidDataException>(() => TransportCodec.FileUrl("https://evil.example/file/x"));
-        var origin = new Origin { Files = { [O + "transport.json"] = signed, [O + "mirrors/" + mirror.PackageSha256] = Meta(mirror.PackageSha256, FileAt + "x", 5) } };
+        var origin = new Origin { Files = { [O + "transport.json"] = TransportCodec.Sign(Policy(mirror) with { Sequence = 2 }, Key), [O + "mirrors/" + mirror.PackageSha256] = Meta(mirror.PackageSha256, FileAt + "x", 5) } };
         var client = new MirrorClient(new Uri(O), ReleaseCodec.Stable, ReleaseCodec.CurrentTransportFile, Pem, new HttpClient(origin));
         Assert.Equal(mirror, Assert.Single((await client.LoadPolicy(None)).Mirrors));
         Assert.Equal(new Uri(FileAt + "x"), await client.ResolveFileUrl(mirror, None));
+        // Once the six-hour cache has lapsed, an older policy than the one held is refused.
+        origin.Files[O + "transport.json"] = signed;
+        typeof(MirrorClient).GetField("loadedAt", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, DateTimeOffset.UtcNow.AddHours(-7));
+        await Assert.ThrowsAsync<InvalidDataException>(() => client.LoadPolicy(None));
     }
 
     [Fact]

@@ -90,7 +90,7 @@ namespace Drarivik.Setup
             }
             catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or
                        InvalidDataException or System.Text.Json.JsonException or ArgumentException or
-                       InvalidOperationException or KeyNotFoundException) { return null; }
+                       InvalidOperationException or KeyNotFoundException or FormatException) { return null; }
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ internal static class StringTable
 {
     public static string TextEntry1() => ReleaseCodec.ClientPurpose;
     public static string TextEntry2() => FileKind.File;
-    public static string TextEntry3() => FileKind.delta;
+    public static string TextEntry3() => FileKind.Gzip;
     public static string TextEntry9() => "Dreamer.dat";
     public static string TextEntry41() => ClientPackage.ArchiveFile;
     public static string TextEntry53() => "Runtime/Core.dat";

@@ -12,7 +12,7 @@ public class UpdateTests
 {
     const string Suffix = ".drarivik0718", State = ".update-state/", Beta = ReleaseCodec.Beta;
 
-    static (UpdateFile File, byte[] Blob) Gz(string path, byte[] c) { var g = Gzip(c); return (new(path, FileKind.delta, null, 0, Hash(c), c.Length, Hash(g), g.Length), g); }
+    static (UpdateFile File, byte[] Blob) Gz(string path, byte[] c) { var g = Gzip(c); return (new(path, FileKind.Gzip, null, 0, Hash(c), c.Length, Hash(g), g.Length), g); }
     static (UpdateFile File, byte[] Blob) Sparse(string path, byte[] from, byte[] to) { var d = SparseDelta(from, to); return (new(path, FileKind.Archive, Hash(from), from.Length, Hash(to), to.Length, Hash(d), d.Length), d); }
     static byte[] Flip(byte[] b, int at) { var c = b.ToArray(); c[at] ^= 0xFF; return c; }
     static string P(string root, string relative) => Path.Combine(root, relative);

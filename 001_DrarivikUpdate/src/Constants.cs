@@ -21,15 +21,7 @@ public static class FileKind
 {
     public const string File = "file";
     public const string Archive = "sparse";
-    // Runtime files are whole objects with no base, so both names stand for base-less kinds.
-    public const string replace = File;
-    public const string delta = "gzip";
-}
-
-public static class UpdateInfo
-{
-    public const string File = FileKind.File;
-    public const string Directory = FileKind.delta;
+    public const string Gzip = "gzip";
 }
 
 public static class ClientPackage

@@ -33,7 +33,7 @@ public static class RuntimeIntegrity {
             UpdateFile? file = release.Files.SingleOrDefault(b => b.Path == path);
             // A runtime file must be whole on its own: no delta base, and both target and blob
             // sizes between 1 byte and 256 MiB.
-            Guard.Require(file is not null && file.Kind is FileKind.replace or FileKind.delta && file.BaseSha256 is null && file.BaseBytes == 0 && file.TargetBytes is > 0 and <= MaximumFileBytes && file.BlobBytes is > 0 and <= MaximumFileBytes, "A runtime file must be one complete bounded object.");
+            Guard.Require(file is not null && file.Kind is FileKind.File or FileKind.Gzip && file.BaseSha256 is null && file.BaseBytes == 0 && file.TargetBytes is > 0 and <= MaximumFileBytes && file.BlobBytes is > 0 and <= MaximumFileBytes, "A runtime file must be one complete bounded object.");
         }
         // The executable and the core library must always be in the protected set.
         Guard.Require(listed.Contains("Dreamer.exe") && listed.Contains("Runtime/Core.dll"), "Runtime files omitted a protected integrity anchor.");

@@ -37,7 +37,6 @@ public static class AppInfo
     public const string ReleaseChannel = ReleaseCodec.Stable;
     public const string InstalledVersionPattern = @"^[0-9]+(\.[0-9]+){1,3}$";
     public const string ReleaseTelemetrySubmitUrl = "https://telemetry.drarivik.example/v1/downloads";
-    public const string ReleaseAuthorityHash = ReleaseCodec.ClientPurpose;
 }
 
 /// <summary>

@@ -8,7 +8,7 @@ public static class ExtensionRepair
 	/// A file must match every check, including exact membership in the release's file list, and
 	/// both sizes must be between 1 byte and 16 MiB.
 	/// </summary>
-	public static bool Allows(Release release, UpdateFile file) => release.Channel == AppInfo.ReleaseChannel && release.Schema is 2 or 3 && release.Purpose == AppInfo.ReleaseAuthorityHash && release.RuntimeFiles is not null && Allowed(file.Path) && file.Kind is FileKind.File or FileKind.Gzip && file.TargetBytes is > 0 and <= MaximumFileBytes && file.BlobBytes is > 0 and <= MaximumFileBytes && release.Files.Contains(file);
+	public static bool Allows(Release release, UpdateFile file) => release.Channel == AppInfo.ReleaseChannel && release.Schema is 2 or 3 && release.Purpose == ReleaseCodec.ClientPurpose && release.RuntimeFiles is not null && Allowed(file.Path) && file.Kind is FileKind.File or FileKind.Gzip && file.TargetBytes is > 0 and <= MaximumFileBytes && file.BlobBytes is > 0 and <= MaximumFileBytes && release.Files.Contains(file);
 	/// <summary>
 	/// An operation is authorized when, ignoring its base hash and size, it equals an allowed
 	/// release file; its own base fields must still be a valid hash and within size bounds.

@@ -20,7 +20,7 @@ internal static class StringTable
     public static string LoadString44() => nameof(LoadString44);
     public static string LoadString45() => nameof(LoadString45);
     public static string LoadString46() => nameof(LoadString46);
-    public static string LoadString52() => StateSafety.LegacyWorkspaceRoot;
+    public static string LoadString52() => StateSafety.StateFolder;
     public static string LoadString53() => nameof(LoadString53);
     public static string LoadString54() => nameof(LoadString54);
     public static string LoadString55() => nameof(LoadString55);

@@ -35,11 +35,11 @@ internal static class StringTable
     public static string TextEntry142() => "|";
     public static string TextEntry143() => "X8";
     public static string TextEntry144() => ":";
-    public static string TextEntry145() => StateSafety.LegacyWorkspaceRoot + "install.lock";
+    public static string TextEntry145() => StateSafety.StateFolder + "install.lock";
     public static string TextEntry146() => nameof(TextEntry146);
     public static string TextEntry147() => "Dreamer";
     public static string TextEntry148() => "DreamerHelper";
-    public static string TextEntry155() => StateSafety.LegacyWorkspaceRoot;
+    public static string TextEntry155() => StateSafety.StateFolder;
     public static string TextEntry156() => StateSafety.PendingRollbackFile;
     public static string TextEntry157() => nameof(TextEntry157);
     public static string TextEntry158() => nameof(TextEntry158);
@@ -228,7 +228,7 @@ internal static class StringTable
     public static string TextEntry589() => LauncherHome.CurrentName;
     public static string TextEntry590() => "preload.json";
     public static string TextEntry591() => nameof(TextEntry591);
-    public static string TextEntry592() => StateSafety.LegacyWorkspaceRoot + "depot-blobs/";
+    public static string TextEntry592() => StateSafety.StateFolder + "depot-blobs/";
     public static string TextEntry593() => nameof(TextEntry593);
     public static string TextEntry594() => "nothing";
     public static string TextEntry595() => "cleaned";
@@ -243,7 +243,7 @@ internal static class StringTable
     public static string TextEntry604() => nameof(TextEntry604);
     public static string TextEntry605() => nameof(TextEntry605);
     public static string TextEntry606() => "rollback.exe";
-    public static string TextEntry607() => StateSafety.LegacyWorkspaceRoot + "launcher-file-blobs/";
+    public static string TextEntry607() => StateSafety.StateFolder + "launcher-file-blobs/";
     public static string TextEntry608() => nameof(TextEntry608);
     public static string TextEntry634() => nameof(TextEntry634);
     public static string TextEntry635() => nameof(TextEntry635);

@@ -44,14 +44,14 @@ public static class AppInfo
 /// </summary>
 public static class StateSafety
 {
-    public const string LegacyWorkspaceRoot = ".update-state/";
+    public const string StateFolder = ".update-state/";
     public const string PendingRollbackFile = "pending.json";
-    public const string TransferLockPath = LegacyWorkspaceRoot + "transfer.lock";
+    public const string TransferLockPath = StateFolder + "transfer.lock";
     public const string PreservedFloorFile = "floor.json";
 }
 
 public static class LauncherSwapMarker
 {
-    public const string DirectoryPrefix = StateSafety.LegacyWorkspaceRoot + "launcher-swap-";
+    public const string DirectoryPrefix = StateSafety.StateFolder + "launcher-swap-";
     public const string FileName = "marker.json";
 }

@@ -65,7 +65,7 @@ public static class LauncherHome
 	{
 		// Any failure, including a bad signature, counts as not installed; only out-of-memory
 		// propagates.
-		try{if(!ClientDiscovery.Recognized(root))return false;var f=Guard.Inside(root,StateSafety.LegacyWorkspaceRoot+FloorName(channel));if(!File.Exists(f))return false;Read(Bounded(f,1048576),pem,channel,false);return true;}
+		try{if(!ClientDiscovery.Recognized(root))return false;var f=Guard.Inside(root,StateSafety.StateFolder+FloorName(channel));if(!File.Exists(f))return false;Read(Bounded(f,1048576),pem,channel,false);return true;}
 		catch(Exception ex)when(ex is not OutOfMemoryException){return false;}
 	}
 	static void Better(string dest,byte[] envelope,string pem,string channel,bool transport)
@@ -85,14 +85,14 @@ public static class LauncherHome
 		// The launcher floor and the transport floor are merged independently; a missing source
 		// file is skipped.
 		foreach(var (name,transport) in new[]{(FloorName(channel),false),($"stable-transport-{channel}.json",true)}){
-			var src=Guard.Inside(sourceRoot,StateSafety.LegacyWorkspaceRoot+name);if(!File.Exists(src))continue;
-			Better(Guard.Inside(destinationRoot,StateSafety.LegacyWorkspaceRoot+name),Bounded(src,1048576),pem,channel,transport);
+			var src=Guard.Inside(sourceRoot,StateSafety.StateFolder+name);if(!File.Exists(src))continue;
+			Better(Guard.Inside(destinationRoot,StateSafety.StateFolder+name),Bounded(src,1048576),pem,channel,transport);
 		}
 	}
 	/// <summary>Persist the downloaded release as this target's lower bound.</summary>
 	public static void Remember(string root,byte[] envelope,string pem,string channel){
 		var r=ReleaseCodec.Verify(envelope,pem,channel);Guard.Require(r.Purpose==ManifestPurpose.Launcher,"not a launcher manifest");
-		using var lease=new ClientLease(root,false,false);var f=Guard.Inside(root,StateSafety.LegacyWorkspaceRoot+FloorName(channel));
+		using var lease=new ClientLease(root,false,false);var f=Guard.Inside(root,StateSafety.StateFolder+FloorName(channel));
 		// A lower sequence than the stored floor throws, whereas Better would silently keep the
 		// old one.
 		if(File.Exists(f)){var old=Read(Bounded(f,1048576),pem,channel,false);Guard.Require(r.Sequence>=old.Sequence,"launcher sequence moved backwards");}
@@ -116,7 +116,7 @@ public static class LauncherHome
 		using var lease=new ClientLease(root,false,false);using var owned=new DirectoryHandles();owned.EnsureDirectory(root);
 		// Rechecked under the lease because another process may have raised the floor after
 		// Remember.
-		var f=Read(Bounded(Guard.Inside(root,StateSafety.LegacyWorkspaceRoot+FloorName(channel)),1048576),pem,channel,false);Guard.Require(r.Sequence>=f.Sequence,"launcher sequence moved backwards");
+		var f=Read(Bounded(Guard.Inside(root,StateSafety.StateFolder+FloorName(channel)),1048576),pem,channel,false);Guard.Require(r.Sequence>=f.Sequence,"launcher sequence moved backwards");
 		// A staged file already in root keeps its name instead of the default one.
 		var sameFolder=Same(Path.GetDirectoryName(Path.GetFullPath(source))!,root)&&source.EndsWith(Filename,StringComparison.OrdinalIgnoreCase);
 		var target=Target(root,sameFolder?Path.GetFileName(source):null);

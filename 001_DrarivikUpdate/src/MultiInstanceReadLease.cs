@@ -43,8 +43,8 @@ public sealed class MultiInstanceReadLease:IDisposable
 		ObjectDisposedException.ThrowIf(disposed,this);
 		var current=ReleaseCodec.Verify(envelope,publicKey,channel);
 		Guard.Require(current.Purpose==ManifestPurpose.Game&&current.Required(DateTimeOffset.UtcNow),"current manifest is not required");
-		if(File.Exists(Guard.Inside(root,StateSafety.LegacyWorkspaceRoot+StateSafety.PendingRollbackFile)))throw new MultiInstanceNeedsUpdateException("repair is in progress");
-		var floor=Guard.Inside(root,StateSafety.LegacyWorkspaceRoot+(channel=="release"?"floor-v1.json":"floor-v1-preview.json"));
+		if(File.Exists(Guard.Inside(root,StateSafety.StateFolder+StateSafety.PendingRollbackFile)))throw new MultiInstanceNeedsUpdateException("repair is in progress");
+		var floor=Guard.Inside(root,StateSafety.StateFolder+(channel=="release"?"floor-v1.json":"floor-v1-preview.json"));
 		// The floor verifies at its own publish time; the current release must not be lower, and
 		// an equal sequence needs the identical payload.
 		if(File.Exists(floor)){Guard.Require(new FileInfo(floor).Length<=1024*1024,StringTable.TextEntry260());var floorEnvelope=File.ReadAllBytes(floor);var floorPayload=System.Text.Json.JsonSerializer.Deserialize<Envelope>(floorEnvelope,ReleaseCodec.Json)!;var floorRelease=System.Text.Json.JsonSerializer.Deserialize<Release>(Convert.FromBase64String(floorPayload.Payload),ReleaseCodec.Json)!;var floorRecord=ReleaseCodec.Verify(floorEnvelope,publicKey,channel,clock:floorRelease.PublishedAt);var ownEnvelope=System.Text.Json.JsonSerializer.Deserialize<Envelope>(envelope,ReleaseCodec.Json)!;Guard.Require(floorRecord.Purpose==ManifestPurpose.Game&&current.Sequence>=floorRecord.Sequence&&(current.Sequence!=floorRecord.Sequence||ownEnvelope.Payload==floorPayload.Payload),"verified release floor rollback");}

@@ -1,3 +1,5 @@
+using Downloads;
+
 namespace Drarivik.Update;
 
 /// <summary>
@@ -10,5 +12,5 @@ public static class AuxiliaryPde
 	/// An operation is authorized when, ignoring its base hash and size, it equals an allowed
 	/// release file; its own base fields must still be a valid hash and within 16 GiB.
 	/// </summary>
-	public static bool Authorized(Release release, UpdateFile operation) => operation.BaseSha256 is { } baseHash && ReleaseCodec.IsHash(baseHash) && operation.BaseBytes is >= 0 and <= 16L * 1024 * 1024 * 1024 && release.Files.Any(file => Allows(release, file) && (operation with { BaseSha256 = file.BaseSha256, BaseBytes = file.BaseBytes }) == file);
+	public static bool Authorized(Release release, UpdateFile operation) => operation.BaseSha256 is { } baseHash && ReleaseCodec.IsHash(baseHash) && operation.BaseBytes is >= 0 and <= HashedFile.MaximumBytes && release.Files.Any(file => Allows(release, file) && (operation with { BaseSha256 = file.BaseSha256, BaseBytes = file.BaseBytes }) == file);
 }

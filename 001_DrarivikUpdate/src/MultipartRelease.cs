@@ -20,7 +20,7 @@ public static class MultipartCodec
         var now = DateTimeOffset.UtcNow;
         // Mirrors are checked with the transport rules by wrapping them in a one-day policy
         // stamped now; only the mirror list matters here.
-        TransportCodec.Validate(new TransportPolicy("kcu-transport-v1", 1, channel, now, now.AddDays(1), "normal", m.Mirrors, null, null), channel);
+        TransportCodec.Validate(new TransportPolicy(ReleaseCodec.TransportSchema, 1, channel, now, now.AddDays(1), "normal", m.Mirrors, null, null), channel);
         // Each mirror must point at the entry for one of the parts and carry that part's exact
         // hash and size.
         Guard.Require(m.Mirrors.All(b => b.Entry == b.BlobSha256 + StringTable.TextEntry91() && m.Parts.Any(p => p.Sha256 == b.BlobSha256 && p.Bytes == b.BlobBytes)), "Invalid multipart mirror binding.");

@@ -19,7 +19,7 @@ public static class PdeDeltaChoices
     }
     // Every choice must rebuild exactly the primary target from a distinct base, the base
     // cannot already be the target, and the patch must be smaller than the full file.
-    internal static bool Rebuilds(UpdateFile? choice, UpdateFile primary, HashSet<string> seen) => choice is not null && choice.Path == primary.Path && choice.Kind == StringTable.TextEntry58() && choice.TargetSha256 == primary.TargetSha256 && choice.TargetBytes == primary.TargetBytes && choice.BaseSha256 is not null && ReleaseCodec.IsHash(choice.BaseSha256) && choice.BaseSha256 != primary.TargetSha256 && seen.Add(choice.BaseSha256) && choice.BaseBytes is > 0 and <= 17_179_869_184 && ReleaseCodec.IsHash(choice.BlobSha256) && choice.BlobBytes > 0 && choice.BlobBytes < primary.TargetBytes;
+    internal static bool Rebuilds(UpdateFile? choice, UpdateFile primary, HashSet<string> seen) => choice is not null && choice.Path == primary.Path && choice.Kind == StringTable.TextEntry58() && choice.TargetSha256 == primary.TargetSha256 && choice.TargetBytes == primary.TargetBytes && choice.BaseSha256 is not null && ReleaseCodec.IsHash(choice.BaseSha256) && choice.BaseSha256 != primary.TargetSha256 && seen.Add(choice.BaseSha256) && choice.BaseBytes is > 0 and <= HashedFile.MaximumBytes && ReleaseCodec.IsHash(choice.BlobSha256) && choice.BlobBytes > 0 && choice.BlobBytes < primary.TargetBytes;
     public static UpdateFile? Select(Release release, UpdateFile primary, string live)
     {
         if (primary.Path != StringTable.TextEntry41() || release.PdeDeltas is null) return null;
@@ -35,7 +35,7 @@ public static class PdeDeltaChoices
         // Sizes are compared first so the live file is hashed only when some base has the same
         // length.
         var matches = release.PdeDeltas.Where(b => b.BaseBytes == fingerprint.Bytes).ToArray(); if (matches.Length == 0) return null;
-        var hash = fingerprint.ComputeHash(17_179_869_184, ct);
+        var hash = fingerprint.ComputeHash(HashedFile.MaximumBytes, ct);
         // Base hashes are unique after validation, so at most one choice matches.
         return matches.SingleOrDefault(b => b.BaseSha256 == hash);
     }

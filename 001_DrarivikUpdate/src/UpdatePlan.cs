@@ -33,10 +33,10 @@ public static class UpdatePlan
                 if (current is null) { if (file.Kind==FileKind.Archive) { Guard.Require(file.Path==ClientPackage.ArchiveFile && release.FullPde is not null, "The released client PDE is required to complete the archive."); list.Add(release.FullPde); } else list.Add(file with{BaseSha256=null,BaseBytes=0}); }
                 else if (file.BaseSha256 is not null && current.MatchesHash(file.BaseSha256, file.BaseBytes, cancellationToken)) list.Add(file);
                 else if (PdeDeltaChoices.FindMatchingDelta(release, file, current, cancellationToken) is { } delta) list.Add(delta);
-                else if (file.Path==ClientPackage.ArchiveFile && release.FullPde is { } full) list.Add(full with{BaseSha256=current.ComputeHash(16L*1024*1024*1024,cancellationToken),BaseBytes=current.Bytes});
-                else if (AuxiliaryPde.Allows(release,file)) list.Add(file with{BaseSha256=current.ComputeHash(16L*1024*1024*1024,cancellationToken),BaseBytes=current.Bytes});
-                else if (RuntimeIntegrity.Managed(release,file.Path)||ClientBootstrap.Managed(release,file.Path)) list.Add(file with{BaseSha256=current.ComputeHash(256L*1024*1024,cancellationToken),BaseBytes=current.Bytes});
-                else if (ExtensionRepair.Allows(release,file)) list.Add(file with{BaseSha256=current.ComputeHash(16L*1024*1024,cancellationToken),BaseBytes=current.Bytes});
+                else if (file.Path==ClientPackage.ArchiveFile && release.FullPde is { } full) list.Add(full with{BaseSha256=current.ComputeHash(HashedFile.MaximumBytes,cancellationToken),BaseBytes=current.Bytes});
+                else if (AuxiliaryPde.Allows(release,file)) list.Add(file with{BaseSha256=current.ComputeHash(HashedFile.MaximumBytes,cancellationToken),BaseBytes=current.Bytes});
+                else if (RuntimeIntegrity.Managed(release,file.Path)||ClientBootstrap.Managed(release,file.Path)) list.Add(file with{BaseSha256=current.ComputeHash(RuntimeIntegrity.MaximumFileBytes,cancellationToken),BaseBytes=current.Bytes});
+                else if (ExtensionRepair.Allows(release,file)) list.Add(file with{BaseSha256=current.ComputeHash(ExtensionRepair.MaximumFileBytes,cancellationToken),BaseBytes=current.Bytes});
                 else throw new InvalidDataException("The remote metadata references an unexpected target. Path: " + file.Path);
             }
             // Runs after hashing so a file altered while it was being read fails the plan instead
@@ -57,11 +57,11 @@ public static class UpdatePlan
         if (ExtensionRepair.Authorized(release,operation)||AuxiliaryPde.Authorized(release,operation)) return true;
         // A managed runtime or bootstrap operation is accepted only as the released entry with a
         // well-formed base hash of at most 256 MiB added, matching the cap used when planning.
-        if((RuntimeIntegrity.Managed(release,operation.Path)||ClientBootstrap.Managed(release,operation.Path))&&operation.BaseSha256 is not null&&ReleaseCodec.IsHash(operation.BaseSha256)&&operation.BaseBytes is >=0 and <=256L*1024*1024&&release.Files.Any(c=>c==operation with{BaseSha256=null,BaseBytes=0}))return true;
+        if((RuntimeIntegrity.Managed(release,operation.Path)||ClientBootstrap.Managed(release,operation.Path))&&operation.BaseSha256 is not null&&ReleaseCodec.IsHash(operation.BaseSha256)&&operation.BaseBytes is >=0 and <=RuntimeIntegrity.MaximumFileBytes&&release.Files.Any(c=>c==operation with{BaseSha256=null,BaseBytes=0}))return true;
         if (release.FullPde==operation) return true;
         // A full-PDE operation may carry any well-formed base hash up to 16 GiB, mirroring the
         // full-file fallback for the archive in Create.
-        if (release.FullPde is {} full&&operation.BaseSha256 is not null&&ReleaseCodec.IsHash(operation.BaseSha256)&&operation.BaseBytes is >=0 and <=16L*1024*1024*1024&&operation with{BaseSha256=null,BaseBytes=0}==full) return true;
+        if (release.FullPde is {} full&&operation.BaseSha256 is not null&&ReleaseCodec.IsHash(operation.BaseSha256)&&operation.BaseBytes is >=0 and <=HashedFile.MaximumBytes&&operation with{BaseSha256=null,BaseBytes=0}==full) return true;
         // Non-archive files may also be requested with their base stripped, as Create does for
         // missing targets; an archive must match exactly.
         return release.Files.Any(c=>c==operation||(c.Kind!=FileKind.Archive&&c with{BaseSha256=null,BaseBytes=0}==operation));

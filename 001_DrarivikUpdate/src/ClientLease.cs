@@ -65,7 +65,7 @@ public sealed class ClientLease : IDisposable
 
   public void Dispose()
   {
-    foreach (FileStream publish in handles) publish.Dispose();
+    foreach (FileStream handle in handles) handle.Dispose();
     handles.Clear();
   }
 }

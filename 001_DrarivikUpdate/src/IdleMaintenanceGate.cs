@@ -145,13 +145,13 @@ public static class IdleMaintenanceGate
     if (ownedStop.IsCancellationRequested) return null;
 
     var coordinator = new GateChannel(root);
-    bool local = false;
+    bool acquired = false;
     bool handedOff = false;
     try
     {
       // Zero timeout: background work never waits for the gate.
-      local = coordinator.Gate.WaitOne(0);
-      if (!local) return null;
+      acquired = coordinator.Gate.WaitOne(0);
+      if (!acquired) return null;
       // Clears a request signalled while nobody held the gate, which would otherwise cancel the
       // new hold immediately.
       coordinator.Request.Reset();
@@ -167,7 +167,7 @@ public static class IdleMaintenanceGate
     {
       if (!handedOff)
       {
-        try { if (local) coordinator.Gate.Release(); }
+        try { if (acquired) coordinator.Gate.Release(); }
         finally { coordinator.Dispose(); }
       }
     }
@@ -185,7 +185,7 @@ public static class IdleMaintenanceGate
     // Canonicalization opens the directory metadata-only and keeps no handle afterwards.
     GateChannel? coordinator = await Task.Run(() => new GateChannel(root), ct)
                                          .ConfigureAwait(false);
-    bool local = false;
+    bool acquired = false;
     try
     {
       var watch = Stopwatch.GetTimestamp();
@@ -197,7 +197,7 @@ public static class IdleMaintenanceGate
         coordinator.Request.Set();
         if (coordinator.Gate.WaitOne(0))
         {
-          local = true;
+          acquired = true;
           // If cancelled right after acquiring, the finally releases the gate since coordinator is
           // still set.
           ct.ThrowIfCancellationRequested();
@@ -221,7 +221,7 @@ public static class IdleMaintenanceGate
     {
       if (coordinator is not null)
       {
-        try { if (local) coordinator.Gate.Release(); }
+        try { if (acquired) coordinator.Gate.Release(); }
         finally { coordinator.Dispose(); }
       }
     }

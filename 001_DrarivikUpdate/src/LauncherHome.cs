@@ -53,10 +53,10 @@ public static class LauncherHome
 		// Verification runs at the payload's own publication time, so an old retained floor still
 		// verifies after its manifest expired.
 		var outer=JsonSerializer.Deserialize<Envelope>(envelope,ReleaseCodec.Json)!;using var payload=JsonDocument.Parse(Convert.FromBase64String(outer.Payload));
-		var generated=payload.RootElement.GetProperty("publishedAt").GetDateTimeOffset();
+		var publishedAt=payload.RootElement.GetProperty("publishedAt").GetDateTimeOffset();
 		long sequence;
-		if(transport)sequence=TransportCodec.Verify(envelope,publicKey,channel,clock:generated).Sequence;
-		else{var launcher=ReleaseCodec.Verify(envelope,publicKey,channel,clock:generated);Guard.Require(launcher.Purpose==ManifestPurpose.Launcher,"retained launcher floor has wrong purpose");sequence=launcher.Sequence;}
+		if(transport)sequence=TransportCodec.Verify(envelope,publicKey,channel,clock:publishedAt).Sequence;
+		else{var launcher=ReleaseCodec.Verify(envelope,publicKey,channel,clock:publishedAt);Guard.Require(launcher.Purpose==ManifestPurpose.Launcher,"retained launcher floor has wrong purpose");sequence=launcher.Sequence;}
 		return(sequence,outer.Payload);
 	}
 	public static string FloorName(string channel)=>channel=="release"?"launcher-floor-v1.json":"launcher-floor-v1-preview.json";
@@ -125,7 +125,7 @@ public static class LauncherHome
 		const string swapDirectoryPrefix=LauncherSwapMarker.DirectoryPrefix;
 		var swap=Guard.Inside(root,swapDirectoryPrefix+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(swap);owned.EnsureDirectory(swap);
 		var replacement=Guard.Inside(swap,"replacement.exe");staged.Position=0;
-		using(var f2=new FileStream(replacement,FileMode.CreateNew,FileAccess.Write,FileShare.None)){staged.CopyTo(f2);f2.Flush(true);}
+		using(var output=new FileStream(replacement,FileMode.CreateNew,FileAccess.Write,FileShare.None)){staged.CopyTo(output);output.Flush(true);}
 		Guard.Require(Guard.Matches(replacement,file.TargetSha256,file.TargetBytes),"launcher replacement does not match its manifest");
 		var oldPresent=File.Exists(target);
 		var oldBytes=oldPresent?new FileInfo(target).Length:0;

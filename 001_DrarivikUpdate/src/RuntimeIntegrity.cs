@@ -103,9 +103,9 @@ public static class SparseDelta {
         using JsonDocument document = JsonDocument.Parse(index.Open());
         JsonElement m = document.RootElement;
         string String(string name) => m.GetProperty(name).GetString()!;
-        long N(string name) => m.GetProperty(name).GetInt64();
-        Guard.Require(String("format") == "dreamer-sparse-delta/v1" && N("chunk_bytes") == BufferBytes && String("base_sha256") == expected.BaseSha256 && N("base_bytes") == expected.BaseBytes && String("target_sha256") == expected.TargetSha256 && N("target_bytes") == expected.TargetBytes, "The delta identity is invalid.");
-        long chunks = N("changed_chunks"), literal = N("literal_bytes");
+        long Number(string name) => m.GetProperty(name).GetInt64();
+        Guard.Require(String("format") == "dreamer-sparse-delta/v1" && Number("chunk_bytes") == BufferBytes && String("base_sha256") == expected.BaseSha256 && Number("base_bytes") == expected.BaseBytes && String("target_sha256") == expected.TargetSha256 && Number("target_bytes") == expected.TargetBytes, "The delta identity is invalid.");
+        long chunks = Number("changed_chunks"), literal = Number("literal_bytes");
         // The data entry holds a 12-byte header per chunk (8-byte offset, 4-byte length) plus
         // literal bytes, so its size must equal chunks * 12 + literal; e.g. 3 chunks and 9000
         // literal bytes give 9036.

@@ -41,8 +41,8 @@ function down_p(){
         // Rejecting a differing token count first means the lockstep loop below can index both
         // lists without bounds checks.
         Guard.Require(actual.Count == expected.Count, StringTable.TextEntry289());
-        string? formReferenceFile = null;
-        string? apiReferenceFile = null;
+        string? formValue = null;
+        string? endpoint = null;
         for (var i = 0; i < expected.Count; i++)
         {
             var token = actual[i];
@@ -58,11 +58,11 @@ function down_p(){
             // value.
             if (expectedToken.Kind == TokenKind.String && expectedToken.Value == StringTable.TextEntry291())
             {
-                formReferenceFile = token.Value;
+                formValue = token.Value;
             }
             else if (expectedToken.Kind == TokenKind.String && expectedToken.Value == StringTable.TextEntry292())
             {
-                apiReferenceFile = token.Value;
+                endpoint = token.Value;
             }
             else
             {
@@ -73,23 +73,23 @@ function down_p(){
         // The captured form value is limited to 1..4096 characters of ASCII letters, digits, '-',
         // '_' and '='. An empty or missing capture fails here.
         Guard.Require(
-            formReferenceFile is { Length: > 0 and <= 4096 } &&
-            formReferenceFile.All(static c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '='),
+            formValue is { Length: > 0 and <= 4096 } &&
+            formValue.All(static c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '='),
             StringTable.TextEntry293());
         // Both the action and the gateway path must match the rules before an endpoint is built,
         // so a changed rule set fails instead of posting to a different route.
         Guard.Require(
-            apiReferenceFile is not null &&
+            endpoint is not null &&
             rules.DownloadActions.Contains(StringTable.TextEntry294()) &&
             rules.GatewayPath == StringTable.TextEntry295(),
             StringTable.TextEntry296());
-        var apiEndpoint = ProviderResolver.Api(baseUri, apiReferenceFile!, rules);
+        var apiEndpoint = ProviderResolver.Api(baseUri, endpoint!, rules);
         // Apart from the captured form value and the user's extraction code, every field name and
         // value is fixed.
         return new DownloadRequest(apiEndpoint, new Dictionary<string, string>
         {
             [StringTable.TextEntry297()] = StringTable.TextEntry294(),
-            [StringTable.TextEntry298()] = formReferenceFile!,
+            [StringTable.TextEntry298()] = formValue!,
             [StringTable.TextEntry299()] = StringTable.TextEntry300(),
             [StringTable.TextEntry301()] = extractionCode
         });

@@ -169,11 +169,11 @@ internal static class InstallVerifier
     {
         // Only read sharing: delete and write sharing are denied while this identity and
         // complete stream are checked.
-        using var parent = CreateFile(path, GenericRead | Delete, FileShareRead, IntPtr.Zero,
+        using var handle = CreateFile(path, GenericRead | Delete, FileShareRead, IntPtr.Zero,
             OpenExisting, FileFlagOpenReparsePoint, IntPtr.Zero);
         // An invalid handle covers a missing file, sharing conflicts and access denial.
-        if (parent.IsInvalid) { throw new Win32Exception(Marshal.GetLastWin32Error()); }
-        if (!GetFileInformationByHandle(parent, out var info))
+        if (handle.IsInvalid) { throw new Win32Exception(Marshal.GetLastWin32Error()); }
+        if (!GetFileInformationByHandle(handle, out var info))
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());
         }
@@ -184,7 +184,7 @@ internal static class InstallVerifier
             info.Links == 1, "local content survivor is not a plain file");
         // Hashes through the same handle that was inspected, so the bytes checked belong to that
         // exact file.
-        using var content = new FileStream(parent, FileAccess.Read);
+        using var content = new FileStream(handle, FileAccess.Read);
         if (content.Length != bytes || Convert.ToHexString(SHA256.HashData(content)) != sha256)
         {
             return false;
@@ -192,7 +192,7 @@ internal static class InstallVerifier
         // Setting the delete disposition to 1 removes the blob once its last handle closes. A blob
         // is only consumed after it has matched.
         var disposition = 1;
-        if (!SetFileInformationByHandle(parent, FileDispositionInfo, ref disposition, 4))
+        if (!SetFileInformationByHandle(handle, FileDispositionInfo, ref disposition, 4))
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());
         }

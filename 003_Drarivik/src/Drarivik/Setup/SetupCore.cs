@@ -34,10 +34,10 @@ public sealed partial class SetupSession
     {
         using var game = downloader(trust.GameOrigin);
         using var launcher = downloader(trust.LauncherOrigin);
-        var catalogBytes = await game.Manifest(ct, RuntimeIntegrity.ManifestName(trust.Channel, false));
-        var gameSignature = await game.Manifest(ct, LoadString100());
-        var launcherSignature = await launcher.Manifest(ct, LoadString101());
-        return SetupCatalog.Verify(catalogBytes, gameSignature, launcherSignature, trust);
+        var currentEnvelope = await game.Manifest(ct, RuntimeIntegrity.ManifestName(trust.Channel, false));
+        var installEnvelope = await game.Manifest(ct, LoadString100());
+        var launcherEnvelope = await launcher.Manifest(ct, LoadString101());
+        return SetupCatalog.Verify(currentEnvelope, installEnvelope, launcherEnvelope, trust);
     }
 
     public async Task<SetupResult> RunAsync(string selected, IProgress<SetupProgress>? progress, CancellationToken ct)

@@ -45,7 +45,7 @@ public sealed class DownloadTelemetrySink : IDisposable
 					using HttpResponseMessage response = await http.SendAsync(request, stop.Token).ConfigureAwait(false);
 					// Only a 201 removes the item, and only if it is still the head; Record may
 					// have evicted it while the request was in flight.
-					lock (gate) { if ((int)response.StatusCode == 201 && queue.Count > 0 && ReferenceEquals(queue.Peek(), item)) queue.Dequeue(); }
+					lock (gate) { if (response.StatusCode == System.Net.HttpStatusCode.Created && queue.Count > 0 && ReferenceEquals(queue.Peek(), item)) queue.Dequeue(); }
 					// Non-success throws here, and the catch swallows it so the loop keeps
 					// running.
 					response.EnsureSuccessStatusCode();

@@ -104,8 +104,8 @@ public static class LauncherHome
 		root=ClientDiscovery.SafeDirectory(root);
 		// Only a launcher manifest that is required at this moment may be installed.
 		var r=ReleaseCodec.Verify(envelope,pem,channel);Guard.Require(r.Purpose==ManifestPurpose.Launcher&&r.Required(DateTimeOffset.UtcNow),"launcher manifest is not required now");
-		var file=r.Files.Single();var recordedBytes=file.TargetBytes;
-		Guard.Require(recordedBytes>0&&recordedBytes<=512*1024*1024,"unsafe launcher size");
+		var file=r.Files.Single();
+		Guard.Require(file.TargetBytes>0&&file.TargetBytes<=512*1024*1024,"unsafe launcher size");
 		using var staged=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read);
 		// Hashes the same open handle later copied, so the file cannot change between check and
 		// copy.
@@ -122,8 +122,7 @@ public static class LauncherHome
 		var target=Target(root,sameFolder?Path.GetFileName(source):null);
 		// Already matching content needs no swap.
 		if(Guard.Matches(target,file.TargetSha256,file.TargetBytes))return target;
-		const string swapDirectoryPrefix=LauncherSwapMarker.DirectoryPrefix;
-		var swap=Guard.Inside(root,swapDirectoryPrefix+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(swap);owned.EnsureDirectory(swap);
+		var swap=Guard.Inside(root,LauncherSwapMarker.DirectoryPrefix+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(swap);owned.EnsureDirectory(swap);
 		var replacement=Guard.Inside(swap,"replacement.exe");staged.Position=0;
 		using(var output=new FileStream(replacement,FileMode.CreateNew,FileAccess.Write,FileShare.None)){staged.CopyTo(output);output.Flush(true);}
 		Guard.Require(Guard.Matches(replacement,file.TargetSha256,file.TargetBytes),"launcher replacement does not match its manifest");
